@@ -1,0 +1,27 @@
+/*
+ * Handles ExampleMessage requests dispatched through MediatR by logging the message text and
+ * completing at once.
+ */
+using MB.RabbitMq.Client.Messages;
+using MediatR;
+using Microsoft.Extensions.Logging;
+
+namespace MB.RabbitMq.Client.Consumer.Handlers;
+
+public class ExampleHandler : IRequestHandler<ExampleMessage>
+{
+    private readonly ILogger<ExampleHandler> _logger;
+
+    public ExampleHandler(ILogger<ExampleHandler> logger)
+    {
+        _logger = logger;
+    }
+
+    public Task<Unit> Handle(ExampleMessage request, CancellationToken cancellationToken)
+    {
+        _logger.LogInformation("---- Received message: {Message} ----", request.Message);
+
+        // No asynchronous work is done, so a completed task carrying Unit is returned.
+        return Task.FromResult(Unit.Value);
+    }
+}
