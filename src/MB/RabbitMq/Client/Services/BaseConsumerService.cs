@@ -3,7 +3,7 @@
  * disposed. Subclasses supply the queue, binding key and exchange, which are read once at start
  * and passed together to the consumer.
  */
-using MB.RabbitMq.Client.Interfaces;
+using Sellerix.MB.RabbitMq.Interfaces;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

@@ -16,5 +16,5 @@ public static class RabbitMqConstants
     public static string ExchangeTypeDirect => "direct";
     public static string ExchangeTypeFanout => "fanout";
     public static string ExchangeTypeTopic => "topic";
-    public static string ExchangeTypeHead => "head";
+    public static string ExchangeTypeHead => "headers";
 }

@@ -2,7 +2,7 @@
  * Handles ExampleMessage requests dispatched through MediatR by logging the message text and
  * completing at once.
  */
-using MB.RabbitMq.Client.Messages;
+using Sellerix.MB.RabbitMq.Messages;
 using MediatR;
 using Microsoft.Extensions.Logging;
 
@@ -17,7 +17,7 @@ public class ExampleHandler : IRequestHandler<ExampleMessage>
         _logger = logger;
     }
 
-    public Task<Unit> Handle(ExampleMessage request, CancellationToken cancellationToken)
+    public Task Handle(ExampleMessage request, CancellationToken cancellationToken)
     {
         _logger.LogInformation("---- Received message: {Message} ----", request.Message);
 
