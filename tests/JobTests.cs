@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using RabbitMQ.Client;
+using Sellerix.MB.RabbitMq.Constants;
 using Sellerix.MB.RabbitMq.Interfaces;
 using Sellerix.MB.RabbitMq.Messages;
 using Sellerix.MB.RabbitMq.Producer;
@@ -75,13 +76,13 @@ public class JobTests
         var hits = provider.GetRequiredService<Hits>();
 
         var notes = NewName();
-        Producer<Note>(provider, notes, "direct").Publish(new Note { Text = "n" });
+        Producer<Note>(provider, notes, RabbitMqConstants.ExchangeTypeDirect).Publish(new Note { Text = "n" });
         provider.GetRequiredService<IRabbitMqConsumer<Note>>().Consume(notes, notes, notes);
         await Until(() => hits.Contains("first n") && hits.Contains("second n"), "both notification handlers");
 
         // With a prefetch of one, the failing request is delivered only once the first is acknowledged.
         var asks = NewName();
-        var producer = Producer<Ask>(provider, asks, "direct");
+        var producer = Producer<Ask>(provider, asks, RabbitMqConstants.ExchangeTypeDirect);
         producer.Publish(new Ask { Text = "ok" });
         producer.Publish(new Ask { Text = "bad", Fail = true });
         var consumer = provider.GetRequiredService<IRabbitMqConsumer<Ask>>();
