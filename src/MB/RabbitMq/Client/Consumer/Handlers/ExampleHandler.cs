@@ -21,7 +21,7 @@ public class ExampleHandler : IRequestHandler<ExampleMessage>
     {
         _logger.LogInformation("---- Received message: {Message} ----", request.Message);
 
-        // No asynchronous work is done, so a completed task carrying Unit is returned.
-        return Task.FromResult(Unit.Value);
+        // No asynchronous work is done, so a completed task is returned.
+        return Task.CompletedTask;
     }
 }

@@ -19,6 +19,6 @@ public class ExampleHandler : IRequestHandler<ExampleMessage>
     public Task Handle(ExampleMessage request, CancellationToken cancellationToken)
     {
         _logger.LogInformation("---- Received message: {Message} ----", request.Message);
-        return Task.FromResult(Unit.Value);
+        return Task.CompletedTask;
     }
 }
