@@ -50,7 +50,7 @@ public static class MBRabbitMqClientDI
                     VirtualHost = rabbitMqOptions.VirtualHost!,
                     UserName = rabbitMqOptions.UserName!,
                     Password = rabbitMqOptions.Password!,
-                    Port = rabbitMqOptions.Port!
+                    Port = rabbitMqOptions.Port
                 };
             }
 
@@ -68,6 +68,6 @@ public static class MBRabbitMqClientDI
         })
         .AddSingleton(typeof(IRabbitMqProducer<>), typeof(RabbitMqProducer<>))
         .AddSingleton(typeof(IRabbitMqConsumer<>), typeof(RabbitMqConsumer<>))
-        .AddSingleton(typeof(IRabbitMqSerialization<>), typeof(RabbitMqSerialization<>)); ;
+        .AddSingleton(typeof(IRabbitMqSerialization<>), typeof(RabbitMqSerialization<>));
     }
 }

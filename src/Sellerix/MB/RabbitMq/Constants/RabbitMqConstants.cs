@@ -6,9 +6,9 @@ namespace Sellerix.MB.RabbitMq.Constants;
 /// </summary>
 public static class RabbitMqConstants
 {
-    public static string VirtualHost => $"Deafult_Host";
-    public static string AppId => $"Default.AppId";
-    public static string ExchangeName => $"Default.Exchange";
+    public static string VirtualHost => "Deafult_Host";
+    public static string AppId => "Default.AppId";
+    public static string ExchangeName => "Default.Exchange";
     /// <summary>
     /// Passed as the broker's exchange type string, so the value must match a type the broker
     /// knows.

@@ -67,7 +67,7 @@ public class RabbitMqProducer<TValue> : RabbitMqClientBase, IRabbitMqProducer<TV
         }
         catch (Exception e)
         {
-            _logger.LogError(e, $"Error while publishing");
+            _logger.LogError(e, "Error while publishing");
             throw;
         }
     }

@@ -32,6 +32,6 @@ public class RabbitMqSerialization<TValue> : IRabbitMqSerialization<TValue>
     public virtual T? Deserialize<T>(byte[] bytes)
     {
         // The result can be null, for example when the body is the JSON literal null.
-        return JsonSerializer.Deserialize<T>(System.Text.Encoding.UTF8.GetString(bytes), JsonSerializerOptions!);
+        return JsonSerializer.Deserialize<T>(System.Text.Encoding.UTF8.GetString(bytes), JsonSerializerOptions);
     }
 }
