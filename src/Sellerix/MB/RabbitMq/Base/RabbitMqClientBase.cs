@@ -159,7 +159,7 @@ public abstract class RabbitMqClientBase : Interfaces.IRabbitMqClientBase, IDisp
                 routingKey: RoutingKeyName);
         }
         catch (OperationInterruptedException e) 
-            when (e.ShutdownReason.ReplyCode is 405 or 406)
+            when (e.ShutdownReason.ReplyCode is RabbitMQ.Client.Constants.ResourceLocked or RabbitMQ.Client.Constants.PreconditionFailed)
         {
             _logger.LogError(e, e.Message);
             

@@ -25,7 +25,7 @@ public class RabbitMqConfiguration : IConfigurationModel
     /// <summary>
     /// Used only when Uri is empty.
     /// </summary>
-    public int Port { get; set; } = 5671;
+    public int Port { get; set; } = AmqpTcpEndpoint.DefaultAmqpSslPort;
 
     public string? VirtualHost { get; set; } = "/";
 

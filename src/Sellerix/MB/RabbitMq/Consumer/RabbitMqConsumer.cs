@@ -176,8 +176,8 @@ public class RabbitMqConsumer<TValue> : RabbitMqClientBase, IRabbitMqConsumer<TV
         // Go and revive the consumer: https://groups.google.com/g/rabbitmq-users/c/K90BDUIAk8I/m/9NsA-04bBQAJ
         if (_asyncConsumer != null && !_asyncConsumer.IsRunning &&
             _asyncConsumer.ShutdownReason is not null &&
-            (_asyncConsumer.ShutdownReason.ReplyCode == 405 ||
-            _asyncConsumer.ShutdownReason.ReplyCode == 406))
+            (_asyncConsumer.ShutdownReason.ReplyCode == RabbitMQ.Client.Constants.ResourceLocked ||
+            _asyncConsumer.ShutdownReason.ReplyCode == RabbitMQ.Client.Constants.PreconditionFailed))
         {
             // Dispose unhooks the handlers and clears the old consumer before Consume attaches a
             // new one, so events are not handled twice.
