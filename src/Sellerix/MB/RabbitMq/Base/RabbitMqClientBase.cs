@@ -74,7 +74,7 @@ public abstract class RabbitMqClientBase : Interfaces.IRabbitMqClientBase, IDisp
     public virtual bool QueueDurable { get; set; } = true;
     
     /// <summary>
-    /// QueueData will be declared as auto deleted.
+    /// Queue will be declared as auto deleted.
     /// Default value is false.
     /// </summary>
     /// <remarks>

@@ -32,7 +32,7 @@ public interface IRabbitMqClientBase
     bool QueueExclusive { get; set; }
     
     /// <summary>
-    /// QueueData will be declared as auto deleted.
+    /// Queue will be declared as auto deleted.
     /// Default value is false.
     /// </summary>
     bool QueueAutoDelete { get; set; }
